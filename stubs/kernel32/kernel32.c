@@ -4,7 +4,6 @@
  * loaded with LD_PRELOAD. A named mutex is an flock on a file named after it in the temp
  * folder: held while its holder keeps it, freed by ReleaseMutex or when that process ends.
  */
-#include <errno.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
