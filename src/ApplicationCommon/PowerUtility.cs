@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace ApplicationCommon
 {
     /// <summary>
-    /// Forced shutdown and reboot first enable SeShutdownPrivilege in the process token.
-    /// Hibernation goes through Windows Forms with no privilege step here.
+    /// Forced shutdown, reboot and hibernation first enable SeShutdownPrivilege in the process
+    /// token. Hibernation then goes through Windows Forms.
     /// </summary>
     internal class PowerUtility
     {
@@ -168,6 +168,9 @@ namespace ApplicationCommon
         /// <returns>成功かどうか。</returns>
         public static bool Hibernation()
         {
+            //シャットダウンの特権を有効化
+            // Without the privilege SetSuspendState fails by itself, so its answer stands for both.
+            SetPrivileges();
             // Passing force = true hibernates without asking applications. Passing false for the
             // third argument leaves wake events enabled.
             return (Application.SetSuspendState(PowerState.Hibernate, true, false));
@@ -207,6 +210,7 @@ namespace ApplicationCommon
 			if (!LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, out tokenPrivileges.Luid))
 			{
 				// 特権が有効になってない
+				MutexUtility.CloseHandle(hToken);
 				return (false);
 			}
 			// 有効化
@@ -215,7 +219,9 @@ namespace ApplicationCommon
 			// With Pack = 1 the struct is 4 + 8 + 4 = 16 bytes, holding one privilege entry with
 			// no padding. A false DisableAllPrivileges changes only that entry. Zero length with
 			// null pointers asks for no previous state.
-			return (AdjustTokenPrivileges(hToken, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero));
+			bool bRet = AdjustTokenPrivileges(hToken, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero);
+			MutexUtility.CloseHandle(hToken);
+			return (bRet);
         }
     }
 }
