@@ -69,7 +69,7 @@ namespace PowerActionTool
                                     MessageBoxDefaultButton.Button1,
                                     MessageBoxOptions.DefaultDesktopOnly);
                     return;
-                };
+                }
             }
             catch (Exception e)
             {
